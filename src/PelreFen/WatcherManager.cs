@@ -25,10 +25,11 @@ namespace PelreFen
                 watcher = new FileSystemWatcher(folder)
                 {
                     IncludeSubdirectories = false,
-                    NotifyFilter = NotifyFilters.FileName
+                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite
                 };
                 watcher.Created += OnFileArrived;
                 watcher.Renamed += OnFileArrived;
+                watcher.Changed += OnFileArrived;
                 watcher.EnableRaisingEvents = true;
             }
             catch { }
