@@ -112,7 +112,7 @@ namespace PelreFen
 
             string pref = token.Substring(0, prefixLen);
             string suf = token.Substring(token.Length - suffixLen);
-            return $"{pref}{"••••••••••••"}{suf}";
+            return $"{pref}••••••••••••{suf}";
         }
 
         private void BtnEditToken_Click(object sender, RoutedEventArgs e)
